@@ -10,6 +10,7 @@ namespace WCFDataTransfers
             // The host type must implement IDataTransfers, whose contract defines the four
             // operations.
             ServiceHost host = new ServiceHost(typeof(DataTransfers));
+            host.Open();
 
             Console.Write("服务中......");
 
