@@ -23,12 +23,12 @@ namespace WCFDataTransfers
         //[Fields]
 
         private byte[] buffer_all = null;
-        private byte[] buffer_currect = null;
+        private byte[] buffer_current = null;
 
         /// <summary>
         /// Chunk size in bytes used by ReadNextBuffer until SetBufferLength changes it.
         /// </summary>
-        private int get_buffer_length = 1000;       //块大小
+        private int buffer_length = 1000;           //块大小
 
         /// <summary>
         /// Bytes of the compressed stream not yet handed out; starts at the stream length and only
@@ -79,13 +79,13 @@ namespace WCFDataTransfers
         /// <param name="ds"></param>
         private void InitBuffers(DataSet ds)
         {
-            IFormatter formater = new BinaryFormatter();
+            IFormatter formatter = new BinaryFormatter();
             MemoryStream ms = new MemoryStream();
 
 
             // buffer_all keeps the uncompressed serialized bytes; only the chunked reads use the
             // compressed copy.
-            formater.Serialize(ms, ds);
+            formatter.Serialize(ms, ds);
             buffer_all = ms.ToArray();
             ms.Close();
 
@@ -173,7 +173,7 @@ namespace WCFDataTransfers
         public void SetBufferLength(int length)
         {
             // Takes effect from the next ReadNextBuffer call; earlier chunks keep their size.
-            get_buffer_length = length;
+            buffer_length = length;
         }
 
         public bool ReadNextBuffer()
@@ -182,20 +182,20 @@ namespace WCFDataTransfers
             {
                 // For example, 2500 compressed bytes with chunk size 1000 give chunks of 1000,
                 // 1000 and 500, and the next call returns false.
-                if (remain_length > get_buffer_length)
+                if (remain_length > buffer_length)
                 {
                     // Each call allocates a new array, replacing the previous chunk.
-                    buffer_currect = new byte[get_buffer_length];
-                    stream.Read(buffer_currect, 0, get_buffer_length);
+                    buffer_current = new byte[buffer_length];
+                    stream.Read(buffer_current, 0, buffer_length);
 
 
-                    remain_length -= get_buffer_length;
+                    remain_length -= buffer_length;
                 }
                 else
                 {
                     // The last chunk is sized exactly to the remaining bytes.
-                    buffer_currect = new byte[remain_length];
-                    stream.Read(buffer_currect, 0, (int)remain_length);
+                    buffer_current = new byte[remain_length];
+                    stream.Read(buffer_current, 0, (int)remain_length);
 
                     remain_length = 0;
                 }
@@ -209,7 +209,7 @@ namespace WCFDataTransfers
         /// </summary>
         public byte[] GetCurrentBuffer()
         {
-            if (buffer_currect != null) return buffer_currect;
+            if (buffer_current != null) return buffer_current;
             return null;
         }
  
