@@ -10,7 +10,8 @@ namespace WCFDataTransfers
         /// false, calling GetCurrentBuffer after each true result.
         /// </summary>
         [OperationContract]
-        byte[] GetAllBuffer();[OperationContract]
+        byte[] GetAllBuffer();
+        [OperationContract]
         void SetBufferLength(int length);
         [OperationContract]
         bool ReadNextBuffer();
